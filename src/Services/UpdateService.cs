@@ -20,6 +20,13 @@ namespace PWOpener.Services {
         /// <summary>Репозиторий с релизами. Ассет ищется без привязки к версии.</summary>
         public const string ReleasesRepository = "telrano/pw-opener-releases";
 
+        /// <summary>
+        /// Адрес API релизов. Переменная окружения PWOPENER_RELEASES_API подменяет его, например на
+        /// стенд на этом компьютере; читается один раз.
+        /// </summary>
+        static readonly string ReleasesApi =
+            Environment.GetEnvironmentVariable("PWOPENER_RELEASES_API")?.TrimEnd('/') ?? "https://api.github.com";
+
         static readonly HttpClient Client = CreateClient();
 
         static UpdateService() {
@@ -39,7 +46,7 @@ namespace PWOpener.Services {
             if (AppChannel.IsTestBuild) return null;
 
             try {
-                var requestUrl = "https://api.github.com/repos/" + ReleasesRepository + "/releases/latest?cache=" +
+                var requestUrl = ReleasesApi + "/repos/" + ReleasesRepository + "/releases/latest?cache=" +
                                  DateTime.UtcNow.Ticks.ToString();
                 using var response = await Client.GetAsync(requestUrl, cancellationToken).ConfigureAwait(false);
                 if (response.StatusCode == HttpStatusCode.NotFound) {

@@ -37,27 +37,27 @@ namespace PWOpener.Views
 
         /// <param name="title">Заголовок окна.</param>
         /// <param name="prompt">Поясняющий текст сверху.</param>
-        /// <param name="confirm">Запрашивать подтверждение (повторный ввод) - для создания/смены пароля.</param>
-        /// <param name="askOld">Запрашивать текущий пароль - для смены пароля.</param>
-        /// <param name="requireMinLength">Требовать минимальную длину - для создания/смены.</param>
+        /// <param name="confirmPassword">Запрашивать подтверждение (повторный ввод) - для создания/смены пароля.</param>
+        /// <param name="showRecoveryQuestion">Запрашивать текущий пароль - для смены пароля.</param>
+        /// <param name="newPassword">Требовать минимальную длину - для создания/смены.</param>
         /// <param name="hint">Необязательная подсказка под полями, например про восстановление пароля.</param>
-        public PasswordPromptWindow(string title, string prompt, bool confirm = false, bool askOld = false, bool requireMinLength = false, string? hint = null)
+        public PasswordPromptWindow(string title, string prompt, bool confirmPassword = false, bool showRecoveryQuestion = false, bool newPassword = false, string? hint = null)
         {
             InitializeComponent();
 
             Title = title;
             PromptTextBlock.Text = prompt;
-            _confirm = confirm;
-            _askOld = askOld;
-            _requireMinLength = requireMinLength;
+            _confirm = confirmPassword;
+            _askOld = showRecoveryQuestion;
+            _requireMinLength = newPassword;
 
             // Collapsed panels take no layout space, and the window sizes its height to its
             // content, so it shrinks to fit the fields in use.
-            OldPasswordPanel.Visibility = askOld ? Visibility.Visible : Visibility.Collapsed;
-            ConfirmPasswordPanel.Visibility = confirm ? Visibility.Visible : Visibility.Collapsed;
+            OldPasswordPanel.Visibility = _askOld ? Visibility.Visible : Visibility.Collapsed;
+            ConfirmPasswordPanel.Visibility = _confirm ? Visibility.Visible : Visibility.Collapsed;
             // With confirm, the main box holds the new password and the panel below holds its
             // repeat.
-            PasswordLabel.Content = confirm ? "Новый пароль:" : "Пароль:";
+            PasswordLabel.Content = _confirm ? "Новый пароль:" : "Пароль:";
 
             if (!string.IsNullOrWhiteSpace(hint))
             {
@@ -74,7 +74,7 @@ namespace PWOpener.Views
             // current password with askOld, otherwise the main box.
             Loaded += (_, _) =>
             {
-                if (askOld)
+                if (_askOld)
                 {
                     OldPasswordBox.Focus();
                 }

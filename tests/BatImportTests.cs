@@ -1,0 +1,59 @@
+using System.IO;
+using System.Text;
+using PWOpener.Models;
+using PWOpener.Services;
+using PWOpener.ViewModels;
+using Xunit;
+
+namespace PWOpener.Tests
+{
+    public class BatImportTests
+    {
+        [Fact]
+        public void LaunchLinesOfBatFilesGiveCharactersWithTheirClient()
+        {
+            using var folder = new TestFolder();
+            string clientDir = folder.File("client");
+            string first = folder.File("main.bat");
+            File.WriteAllText(first,
+                "@echo off\r\n" +
+                "cd /d " + clientDir + "\r\n" +
+                "start ElementClient.exe startbypatcher game:cpw console:1 user:login1 pwd:pass1 role:Hero\r\n" +
+                "timeout 5\r\n" +
+                "start ElementClient.exe startbypatcher game:cpw console:1 user:login2 pwd:pass2 role:Mage\r\n");
+            string quotedClient = Path.Combine(folder.Path, "pw", "elementclient.exe");
+            string second = folder.File("twinks.bat");
+            File.WriteAllText(second,
+                "start \"\" \"" + quotedClient + "\" startbypatcher game:cpw console:1 user:login3 pwd:pass3 role:Лучник\r\n" +
+                "start \"\" \"" + quotedClient + "\" startbypatcher game:cpw console:1 user:login4 pwd:pass4\r\n" +
+                "start \"\" \"" + quotedClient + "\" startbypatcher game:cpw console:1 user:login1 pwd:pass1 role:Hero\r\n",
+                Encoding.GetEncoding(866));
+
+            var parsed = BatCharacterParser.ParseFiles(new[] { first, second });
+
+            Assert.Equal(3, parsed.Count);
+            Assert.Equal(("Hero", "login1", "pass1", "main.bat", first, Path.Combine(clientDir, "ElementClient.exe")),
+                (parsed[0].Nick, parsed[0].Login, parsed[0].Password, parsed[0].SourceName, parsed[0].SourceFile, parsed[0].ElementClientPath));
+            Assert.Equal(("Mage", "login2", "pass2"), (parsed[1].Nick, parsed[1].Login, parsed[1].Password));
+            Assert.Equal(("Лучник", "login3", "pass3", "twinks.bat", quotedClient),
+                (parsed[2].Nick, parsed[2].Login, parsed[2].Password, parsed[2].SourceName, parsed[2].ElementClientPath));
+        }
+
+        [Fact]
+        public void ParsedNickThatTheTargetServerHasIsLockedAndUnticked()
+        {
+            using var folder = new TestFolder();
+            string bat = folder.File("one.bat");
+            File.WriteAllText(bat, "start elementclient.exe startbypatcher game:cpw console:1 user:l pwd:p role:Hero\r\n");
+            var item = new BatImportItem(BatCharacterParser.ParseFiles(new[] { bat })[0]);
+            var server = new Server { Name = "Main", Characters = { new Character { Name = "Hero" } } };
+
+            item.ApplyServer(server);
+            item.IsSelected = true;
+            Assert.Equal((false, false), (item.CanSelect, item.IsSelected));
+
+            item.ApplyServer(new Server { Name = "Other", Characters = { new Character { Name = "hero" } } });
+            Assert.Equal((true, true), (item.CanSelect, item.IsSelected));
+        }
+    }
+}
