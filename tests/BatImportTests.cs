@@ -17,7 +17,9 @@ namespace PWOpener.Tests
             string first = folder.File("main.bat");
             File.WriteAllText(first,
                 "@echo off\r\n" +
-                "cd /d " + clientDir + "\r\n" +
+                "cd /d %~dp0\r\n" +
+                "cd client\r\n" +
+                "rem start ElementClient.exe startbypatcher game:cpw console:1 user:old pwd:old role:Old\r\n" +
                 "start ElementClient.exe startbypatcher game:cpw console:1 user:login1 pwd:pass1 role:Hero\r\n" +
                 "timeout 5\r\n" +
                 "start ElementClient.exe startbypatcher game:cpw console:1 user:login2 pwd:pass2 role:Mage\r\n");

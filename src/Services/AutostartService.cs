@@ -44,6 +44,7 @@ namespace PWOpener.Services {
             return command;
         }
 
-        static string Quote(string value) => "\"" + value + "\"";
+        /// <summary>Кавычки; обратная косая черта в конце удваивается, чтобы не экранировать кавычку.</summary>
+        static string Quote(string value) => "\"" + value + (value.EndsWith("\\", StringComparison.Ordinal) ? "\\" : "") + "\"";
     }
 }

@@ -12,7 +12,7 @@ namespace PWOpener.Services {
     /// даёт одного персонажа.
     /// </summary>
     public static class BatCharacterParser {
-        static readonly Regex ChangeDirectory = new(@"^@?\s*(?:cd|chdir)(?:\s+/d)?\s+(.+)$", RegexOptions.IgnoreCase);
+        static readonly Regex ChangeDirectory = new(@"^(?:cd|chdir)(?:\s+/d)?\s+(.+)$", RegexOptions.IgnoreCase);
         static readonly Regex Executable = new(@"""([^""]+\.exe)""|(\S+\.exe)\b", RegexOptions.IgnoreCase);
         static readonly Regex User = new(@"\buser:(\S+)", RegexOptions.IgnoreCase);
         static readonly Regex Password = new(@"\bpwd:(\S+)", RegexOptions.IgnoreCase);
@@ -22,14 +22,17 @@ namespace PWOpener.Services {
             var characters = new List<BatImportCharacter>();
             var nicks = new HashSet<string>(StringComparer.Ordinal);
             foreach (var path in paths) {
-                string directory = Path.GetDirectoryName(Path.GetFullPath(path));
+                string batFolder = Path.GetDirectoryName(Path.GetFullPath(path));
+                string directory = batFolder;
                 foreach (var rawLine in ReadText(path).Split(new[] { "\r\n", "\n" }, StringSplitOptions.None)) {
-                    var line = rawLine.Trim();
+                    var line = rawLine.Trim().TrimStart('@');
                     if (line.StartsWith("rem ", StringComparison.OrdinalIgnoreCase) || line.StartsWith("::", StringComparison.Ordinal)) continue;
 
                     var cd = ChangeDirectory.Match(line);
                     if (cd.Success) {
-                        directory = Path.Combine(directory, cd.Groups[1].Value.Trim().Trim('"'));
+                        // %~dp0 — папка самого bat-файла.
+                        var target = cd.Groups[1].Value.Trim().Trim('"').Replace("%~dp0", batFolder + Path.DirectorySeparatorChar);
+                        directory = Path.GetFullPath(Path.Combine(directory, target));
                         continue;
                     }
 
@@ -45,7 +48,7 @@ namespace PWOpener.Services {
                         Password = Password.Match(line).Groups[1].Value,
                         SourceName = Path.GetFileName(path),
                         SourceFile = path,
-                        ElementClientPath = exePath.Length == 0 ? "" : Path.Combine(directory, exePath)
+                        ElementClientPath = exePath.Length == 0 ? "" : Path.GetFullPath(Path.Combine(directory, exePath))
                     });
                 }
             }
