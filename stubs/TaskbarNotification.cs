@@ -12,7 +12,9 @@ namespace Hardcodet.Wpf.TaskbarNotification {
     public class TaskbarIcon : H.NotifyIcon.TaskbarIcon {
         public TaskbarIcon() {
             // Значок, созданный в коде, H.NotifyIcon показывает только после ForceCreate;
-            // режим эффективности не включается, чтобы не замедлять программу.
+            // режим эффективности не включается, чтобы не замедлять программу. Своё имя на каждую
+            // папку данных и канал: иначе значок второй копии программы удаляет значок первой.
+            CustomName = PWOpener.Services.AppPaths.DataFolder + "|" + PWOpener.Services.AppChannel.ChannelName;
             ForceCreate(false);
         }
 

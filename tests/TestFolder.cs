@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 
+// DPAPI в Mono создаёт ключ пользователя при первом вызове; параллельные тесты создали бы
+// два ключа, и пароль, защищённый первым, уже не расшифровать.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PWOpener.Tests
 {
     /// <summary>Временная папка теста, удаляется после него.</summary>

@@ -12,7 +12,8 @@ namespace PWOpener.Services {
     /// даёт одного персонажа.
     /// </summary>
     public static class BatCharacterParser {
-        static readonly Regex ChangeDirectory = new(@"^(?:cd|chdir)(?:\s+/d)?\s+(.+)$", RegexOptions.IgnoreCase);
+        // Папка кончается на && или &: cmd выполняет остаток строки уже в ней.
+        static readonly Regex ChangeDirectory = new(@"^(?:cd|chdir)(?:\s+/d)?\s+([^&]+)(?:&&?(.*))?$", RegexOptions.IgnoreCase);
         static readonly Regex Executable = new(@"""([^""]+\.exe)""|(\S+\.exe)\b", RegexOptions.IgnoreCase);
         static readonly Regex User = new(@"\buser:(\S+)", RegexOptions.IgnoreCase);
         static readonly Regex Password = new(@"\bpwd:(\S+)", RegexOptions.IgnoreCase);
@@ -25,15 +26,15 @@ namespace PWOpener.Services {
                 string batFolder = Path.GetDirectoryName(Path.GetFullPath(path));
                 string directory = batFolder;
                 foreach (var rawLine in ReadText(path).Split(new[] { "\r\n", "\n" }, StringSplitOptions.None)) {
-                    var line = rawLine.Trim().TrimStart('@');
+                    // %~dp0 — папка самого bat-файла, где бы он ни стоял в строке.
+                    var line = rawLine.Trim().TrimStart('@').Replace("%~dp0", batFolder + Path.DirectorySeparatorChar);
                     if (line.StartsWith("rem ", StringComparison.OrdinalIgnoreCase) || line.StartsWith("::", StringComparison.Ordinal)) continue;
 
                     var cd = ChangeDirectory.Match(line);
                     if (cd.Success) {
-                        // %~dp0 — папка самого bat-файла.
-                        var target = cd.Groups[1].Value.Trim().Trim('"').Replace("%~dp0", batFolder + Path.DirectorySeparatorChar);
+                        var target = cd.Groups[1].Value.Trim().Trim('"');
                         directory = Path.GetFullPath(Path.Combine(directory, target));
-                        continue;
+                        line = cd.Groups[2].Value.Trim();
                     }
 
                     var user = User.Match(line);

@@ -903,7 +903,11 @@ public partial class MainWindow : Window
         var dialog = new ListEditWindow(server, _settings.Lists) { Owner = this };
         if (dialog.ShowDialog() != true || dialog.Result == null) return;
 
-        _settings.Lists.Add(dialog.Result);
+        // A template picked in the dialog is replaced where it stands rather than added again.
+        if (dialog.Target != null)
+            _settings.Lists[_settings.Lists.IndexOf(dialog.Target)] = dialog.Result;
+        else
+            _settings.Lists.Add(dialog.Result);
         TrySaveSettings();
         RefreshLists(dialog.Result.Name);
         UpdateControlsState();
