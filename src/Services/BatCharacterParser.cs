@@ -21,7 +21,7 @@ namespace PWOpener.Services {
 
         public static List<BatImportCharacter> ParseFiles(IEnumerable<string> paths) {
             var characters = new List<BatImportCharacter>();
-            var nicks = new HashSet<string>(StringComparer.Ordinal);
+            var nicks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var path in paths) {
                 string batFolder = Path.GetDirectoryName(Path.GetFullPath(path));
                 string directory = batFolder;

@@ -86,7 +86,7 @@ namespace PWOpener.ViewModels
         public void ApplyServer(Server server)
         {
             bool exists = server != null && server.Characters.Any(character =>
-                string.Equals(character.Name, Character.Nick, StringComparison.Ordinal));
+                string.Equals(character.Name, Character.Nick, StringComparison.OrdinalIgnoreCase));
 
             Status = exists ? "персонаж существует" : string.Empty;
             CanSelect = !exists;

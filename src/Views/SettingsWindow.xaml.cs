@@ -90,13 +90,8 @@ namespace PWOpener.Views
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
-            // IsChecked is a nullable bool, so comparing with true turns an indeterminate or null
-            // state into false.
-            _settings.CheckForUpdates = CheckUpdatesCheckBox.IsChecked == true;
-            _settings.RenameClientWindow = RenameClientWindowCheckBox.IsChecked == true;
-
             // Autostart is applied before the settings are written. If it fails, the method
-            // returns, the dialog stays open and the settings file is left untouched.
+            // returns, the dialog stays open and neither _settings nor the settings file is changed.
             try
             {
                 AutostartService.SetEnabled(AutostartCheckBox.IsChecked == true);
@@ -108,6 +103,11 @@ namespace PWOpener.Views
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
+
+            // IsChecked is a nullable bool, so comparing with true turns an indeterminate or null
+            // state into false.
+            _settings.CheckForUpdates = CheckUpdatesCheckBox.IsChecked == true;
+            _settings.RenameClientWindow = RenameClientWindowCheckBox.IsChecked == true;
 
             try
             {

@@ -735,9 +735,9 @@ public partial class MainWindow : Window
         int added = 0, skipped = 0;
         foreach (BatImportCharacter imported in result.Characters)
         {
-            // Duplicates here are matched by exact, case-sensitive nick, so "Hero" and "hero" both
-            // get imported.
-            if (target.Characters.Any(c => string.Equals(c.Name, imported.Nick, StringComparison.Ordinal)))
+            // Duplicates are matched ignoring case, as FindCharacter does, so "hero" is skipped
+            // when the server has "Hero".
+            if (target.FindCharacter(imported.Nick) != null)
             {
                 skipped++;
                 continue;
