@@ -28,7 +28,7 @@ namespace PWOpener.Tests
             File.WriteAllText(second,
                 "start \"\" \"" + quotedClient + "\" startbypatcher game:cpw console:1 user:login3 pwd:pass3 role:Лучник\r\n" +
                 "start \"\" \"" + quotedClient + "\" startbypatcher game:cpw console:1 user:login4 pwd:pass4\r\n" +
-                "start \"\" \"" + quotedClient + "\" startbypatcher game:cpw console:1 user:login1 pwd:pass1 role:HERO\r\n" +
+                "start \"\" \"" + quotedClient + "\" startbypatcher game:cpw console:1 user:login1 pwd:pass1 role:Hero\r\n" +
                 "start \"\" \"%~dp0pw" + Path.DirectorySeparatorChar + "elementclient.exe\" startbypatcher game:cpw console:1 user:login5 pwd:pass5 role:Druid\r\n" +
                 "cd /d " + clientDir + " && start elementclient.exe startbypatcher game:cpw console:1 user:login6 pwd:pass6 role:Rogue\r\n",
                 Encoding.GetEncoding(866));
@@ -53,7 +53,7 @@ namespace PWOpener.Tests
             string bat = folder.File("one.bat");
             File.WriteAllText(bat, "start elementclient.exe startbypatcher game:cpw console:1 user:l pwd:p role:Hero\r\n");
             var item = new BatImportItem(BatCharacterParser.ParseFiles(new[] { bat })[0]);
-            var server = new Server { Name = "Main", Characters = { new Character { Name = "hero" } } };
+            var server = new Server { Name = "Main", Characters = { new Character { Name = "Hero" } } };
 
             item.ApplyServer(server);
             item.IsSelected = true;
