@@ -85,8 +85,7 @@ namespace PWOpener.ViewModels
         /// </summary>
         public void ApplyServer(Server server)
         {
-            bool exists = server != null && server.Characters.Any(character =>
-                string.Equals(character.Name, Character.Nick, StringComparison.OrdinalIgnoreCase));
+            bool exists = server?.FindCharacter(Character.Nick) != null;
 
             Status = exists ? "персонаж существует" : string.Empty;
             CanSelect = !exists;
