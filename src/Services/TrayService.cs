@@ -68,8 +68,7 @@ namespace PWOpener.Services {
             else {
                 foreach (var name in _running) {
                     var item = new MenuItem { Header = EscapeHeader(name) };
-                    var captured = name;
-                    item.Click += (_, _) => RunningItemActivated?.Invoke(this, captured);
+                    item.Click += (_, _) => RunningItemActivated?.Invoke(this, name);
                     menu.Items.Add(item);
                 }
             }

@@ -73,9 +73,9 @@ namespace PWOpener.Services {
             PendingUpdateStore.Clear();
 
             // Запуск из временной папки, чтобы файлы установки не были заняты.
-            var stder = Path.Combine(Path.GetTempPath(), "PWOpenerUpdater-" + Guid.NewGuid().ToString("N"));
-            CopyDirectory(AppPaths.InstallFolder, stder);
-            var exe = Path.Combine(stder, "PWOpener.exe");
+            var updaterDirectory = Path.Combine(Path.GetTempPath(), "PWOpenerUpdater-" + Guid.NewGuid().ToString("N"));
+            CopyDirectory(AppPaths.InstallFolder, updaterDirectory);
+            var exe = Path.Combine(updaterDirectory, "PWOpener.exe");
             if (!File.Exists(exe))
                 throw new FileNotFoundException("Не удалось подготовить временный экземпляр программы.");
 
@@ -90,7 +90,7 @@ namespace PWOpener.Services {
             Process.Start(new ProcessStartInfo {
                 FileName = exe,
                 Arguments = args,
-                WorkingDirectory = stder,
+                WorkingDirectory = updaterDirectory,
                 UseShellExecute = false
             });
         }

@@ -1336,9 +1336,9 @@ public partial class MainWindow : Window
         // Бонус за то, что окно из той же папки клиента, что и сервер выбранного персонажа.
         if (!string.IsNullOrEmpty(window.ExecutablePath) && !string.IsNullOrEmpty(server.ElementClientPath))
         {
-            string? winDir = Path.GetDirectoryName(server.ElementClientPath);
+            string? clientDir = Path.GetDirectoryName(server.ElementClientPath);
             string? exeDir = Path.GetDirectoryName(window.ExecutablePath);
-            if (!string.IsNullOrEmpty(winDir) && string.Equals(winDir, exeDir, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(clientDir) && string.Equals(clientDir, exeDir, StringComparison.OrdinalIgnoreCase))
                 score += 20;
         }
 
