@@ -38,18 +38,18 @@ namespace PWOpener.Views
         /// <param name="title">Заголовок окна.</param>
         /// <param name="prompt">Поясняющий текст сверху.</param>
         /// <param name="confirmPassword">Запрашивать подтверждение (повторный ввод) - для создания/смены пароля.</param>
-        /// <param name="showRecoveryQuestion">Запрашивать текущий пароль - для смены пароля.</param>
-        /// <param name="newPassword">Требовать минимальную длину - для создания/смены.</param>
+        /// <param name="askOld">Запрашивать текущий пароль - для смены пароля.</param>
+        /// <param name="requireMinLength">Требовать минимальную длину - для создания/смены.</param>
         /// <param name="hint">Необязательная подсказка под полями, например про восстановление пароля.</param>
-        public PasswordPromptWindow(string title, string prompt, bool confirmPassword = false, bool showRecoveryQuestion = false, bool newPassword = false, string? hint = null)
+        public PasswordPromptWindow(string title, string prompt, bool confirmPassword = false, bool askOld = false, bool requireMinLength = false, string? hint = null)
         {
             InitializeComponent();
 
             Title = title;
             PromptTextBlock.Text = prompt;
             _confirm = confirmPassword;
-            _askOld = showRecoveryQuestion;
-            _requireMinLength = newPassword;
+            _askOld = askOld;
+            _requireMinLength = requireMinLength;
 
             // Collapsed panels take no layout space, and the window sizes its height to its
             // content, so it shrinks to fit the fields in use.

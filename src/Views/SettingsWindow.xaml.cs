@@ -137,8 +137,8 @@ namespace PWOpener.Views
                     "Мастер-пароль",
                     "Введите текущий мастер-пароль.",
                     confirmPassword: false,
-                    showRecoveryQuestion: false,
-                    newPassword: false,
+                    askOld: false,
+                    requireMinLength: false,
                     hint: "Если пароль забыт, старые экспорты открыть не получится.")
                 {
                     Owner = this
@@ -162,8 +162,8 @@ namespace PWOpener.Views
                 "Мастер-пароль",
                 "Придумайте мастер-пароль для экспорта и импорта.",
                 confirmPassword: true,
-                showRecoveryQuestion: false,
-                newPassword: true,
+                askOld: false,
+                requireMinLength: true,
                 hint: "Не короче 8 символов. Запишите пароль: восстановить его невозможно.")
             {
                 Owner = this
@@ -267,8 +267,8 @@ namespace PWOpener.Views
                     "Мастер-пароль",
                     "Для экспорта нужно задать мастер-пароль.",
                     confirmPassword: true,
-                    showRecoveryQuestion: false,
-                    newPassword: true,
+                    askOld: false,
+                    requireMinLength: true,
                     hint: "Не короче 8 символов. Он понадобится для импорта на другом устройстве.")
                 {
                     Owner = this
@@ -287,8 +287,8 @@ namespace PWOpener.Views
                 "Мастер-пароль",
                 "Введите мастер-пароль для экспорта.",
                 confirmPassword: false,
-                showRecoveryQuestion: false,
-                newPassword: false,
+                askOld: false,
+                requireMinLength: false,
                 hint: "Пароль нужен для шифрования архива и не сохраняется.")
             {
                 Owner = this
@@ -330,8 +330,8 @@ namespace PWOpener.Views
                 "Пароль архива",
                 "Введите мастер-пароль, под которым сохраняли этот архив.",
                 confirmPassword: false,
-                showRecoveryQuestion: false,
-                newPassword: false,
+                askOld: false,
+                requireMinLength: false,
                 hint: "Это пароль той установки, где делали экспорт.")
             {
                 Owner = this
@@ -400,8 +400,8 @@ namespace PWOpener.Views
                         "Мастер-пароль",
                         "Импорт выполнен. Задайте мастер-пароль для будущих экспортов.",
                         confirmPassword: true,
-                        showRecoveryQuestion: false,
-                        newPassword: true,
+                        askOld: false,
+                        requireMinLength: true,
                         hint: "Можно пропустить и задать позже в настройках. Без пароля экспорт недоступен.")
                     {
                         Owner = this
