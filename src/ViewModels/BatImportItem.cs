@@ -78,10 +78,10 @@ namespace PWOpener.ViewModels
         }
 
         /// <summary>
-        /// Compares names ordinally, so "Abc" and "abc" count as different. A null server marks
-        /// nothing as existing. CanSelect is set before IsSelected, so a row unlocked here can take
-        /// true instead of being forced false. Each call also resets any selection the user made by
-        /// hand.
+        /// Looks the nick up with Server.FindCharacter, which ignores case, so "Abc" and "abc" count
+        /// as the same. A null server marks nothing as existing. CanSelect is set before IsSelected,
+        /// so a row unlocked here can take true instead of being forced false. Each call also resets
+        /// any selection the user made by hand.
         /// </summary>
         public void ApplyServer(Server server)
         {
